@@ -10,6 +10,14 @@ public class Game : MonoBehaviour {
 
 	public float countDown = 3.8f;
 
+	/// <summary>
+	/// The effect codes that PlayEffect takes.
+	/// </summary>
+	public static class SoundEffect {
+		public const int UPGRADE = 0;
+		public const int POSITIVE = 3;
+	}
+
 	Track track;
 	public Track Track{
 		get{ return track; }

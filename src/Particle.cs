@@ -51,9 +51,8 @@ public class Particle
 		// from there.
 		if ( this.ottl == 0 ) this.ottl = ttl;
 		this.ttl -= delta;
-		// Progress is divided by the remaining ttl, not ottl: with ottl 2 and ttl 1 it is 1, with
-		// ttl 0.5 it is 3.
-		float amount = ( ottl - ttl ) / ttl;
+		// Progress over the lifetime: with ottl 2 and ttl 1 it is 0.5.
+		float amount = ( ottl - ttl ) / ottl;
 
 		if ( interpolatePosition != 0 )
 		{

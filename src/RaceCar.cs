@@ -2,8 +2,6 @@ using System;
 
 using UnityEngine;
 
-using PGE.GFX;
-
 public class RaceCar : MonoBehaviour
 {
     public enum Upgrades
