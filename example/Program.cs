@@ -248,14 +248,14 @@ public static class Scenes
 		GameObject trackObject = Add("Track");
 		draw.track = trackObject.AddComponent<Track>();
 		TrackSegment[] segments = new TrackSegment[] {
-			Segment(trackObject, TrackSegment.TrackSegmentType.START, new Vector3(1.2f, 1.5f, 0f)),
+			Segment(trackObject, TrackSegment.TrackSegmentType.START, new Vector3(1.2f, 1f, 0f)),
 			Segment(trackObject, TrackSegment.TrackSegmentType.ARC_RIGHT, Vector3.zero),
 			Segment(trackObject, TrackSegment.TrackSegmentType.STRAIGHT, Vector3.zero),
 			Segment(trackObject, TrackSegment.TrackSegmentType.FINISH, Vector3.zero)
 		};
 		foreach (TrackSegment s in segments)
 		{
-			s.length = 4f;
+			s.length = 3.5f;
 			s.arc = 180;
 			s.startRadius = s.endRadius = 0.025f;
 			s.trackWidth = 0.5f;

@@ -12,8 +12,9 @@ public class Bullet {
 
 	public static Bullet Create(Vector3 pos, Vector3 direction) {
 		Bullet bullet = BulletManager.Instance.RequestBullet ();
+		bullet.gameObject.transform.position = pos;
 		// Normalized so the launch velocity in Update is always speed units per second regardless
-		// of the caller's vector length; pos is not applied here.
+		// of the caller's vector length.
 		bullet.direction = direction.normalized;
 		return bullet;
 	}

@@ -170,7 +170,7 @@ public class RaceCar : MonoBehaviour
                 else
                 {
                     boostUpgrade += pointsUp;
-                    _boostUpTime += 0.30f;
+                    _boostUpTime += 300f;
 
                     this.SetStatus("Boosters upgraded", 2f);
                 }
@@ -472,11 +472,11 @@ public class RaceCar : MonoBehaviour
         _inRoadCounter--;
 
         // Low armour keeps spark bursts coming. This branch refills the counter once it runs out,
-        // and takes the spark origin at the car's current position.
+        // and puts the spark origin at the car itself.
         if (sparks <= 0 && _currentArmor < 20f)
         {
             sparks = 4;
-            sparkOffset = transform.position;
+            sparkOffset = Vector3.zero;
         }
 
         // The post-decrement runs on every tick, so sparks drops below zero while idle. The check
@@ -531,10 +531,9 @@ public class RaceCar : MonoBehaviour
             return;
         }
 
-        // Speed scale comes from the segment's sector, clamped to 0.2..1.5. If sector is an
-        // integer, the division truncates, so sectors 0 to 9 all give 0 and then clamp to 0.2. For
-        // example, sector 10 gives 1 and sector 25 gives 2, which clamps to 1.5.
-        this.speedScale = Mathf.Clamp(trackPosition.segment.sector / 10, 0.2f, 1.5f);
+        // Speed scale ramps with the segment's sector as sector / 10, clamped to 0.2..1.5. For
+        // example, sector 5 gives 0.5 and sector 25 gives 2.5, which clamps to 1.5.
+        this.speedScale = Mathf.Clamp(trackPosition.segment.sector / 10f, 0.2f, 1.5f);
         // The speed tier runs 0..5 across speeds 0..10, then is floored and clamped to 1..4. For
         // example, speed 6 gives 3, and any speed of 8 or more gives 4.
         this.multiplier = Mathf.Floor(Mathf.Clamp(Mathf.Lerp(0f, 5, _currentSpeed / 10), 1f, 4f));
@@ -624,7 +623,7 @@ public class RaceCar : MonoBehaviour
         if (boost > 0)
         {
             // Boost is stored in milliseconds: the default boost time of 1000 lasts about one
-            // second. Each upgrade adds 0.30, which is a negligible extra on that scale.
+            // second. Each upgrade adds 300, or 0.3 seconds.
             boost -= delta * 1000;
             if (!this.capSpeed)
             {

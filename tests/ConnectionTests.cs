@@ -2,26 +2,35 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Threading;
+using System.Threading.Tasks;
 using MessagePack;
 using MessagePack.Resolvers;
-using WebSocketSharp;
-using WebSocketSharp.Server;
 using Xunit;
 
 public class ConnectionTests
 {
-	// Stands in for a Colyseus server: records each binary message.
-	public class Recorder : WebSocketBehavior
+	/// <summary>
+	/// Stands in for a Colyseus server on this machine: takes one socket and returns its binary
+	/// messages once it closes. (WebSocketSharp's own server drops a socket whose first frames
+	/// arrive while it is still opening it, so .NET's HttpListener serves here.)
+	/// </summary>
+	static async Task<List<byte[]>> Serve(HttpListener listener)
 	{
-		public static readonly List<byte[]> received = new List<byte[]>();
-
-		protected override void OnMessage(MessageEventArgs e)
+		HttpListenerContext context = await listener.GetContextAsync();
+		WebSocket socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+		List<byte[]> received = new List<byte[]>();
+		byte[] buffer = new byte[1024];
+		for (;;)
 		{
-			lock (received)
+			WebSocketReceiveResult r = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+			if (r.MessageType == WebSocketMessageType.Close)
 			{
-				received.Add(e.RawData);
+				await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
+				return received;
 			}
+			received.Add(buffer.AsSpan(0, r.Count).ToArray());
 		}
 	}
 
@@ -37,11 +46,12 @@ public class ConnectionTests
 		probe.Start();
 		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 		probe.Stop();
-		WebSocketServer server = new WebSocketServer("ws://127.0.0.1:" + port);
-		server.AddWebSocketService<Recorder>("/");
-		server.Start();
+		HttpListener listener = new HttpListener();
+		listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+		listener.Start();
 		try
 		{
+			Task<List<byte[]>> server = Serve(listener);
 			Colyseus.Connection connection = new Colyseus.Connection(new Uri("ws://127.0.0.1:" + port + "/"));
 			connection.Send(new object[] { 10, "a" });
 			connection.Send(new object[] { 13 });
@@ -50,22 +60,18 @@ public class ConnectionTests
 			connection.Connect();
 			Assert.True(connection.IsOpen);
 			connection.Send(new object[] { 1, true });
-
-			for (int i = 0; i < 100 && Recorder.received.Count < 3; i++)
-			{
-				Thread.Sleep(20);
-			}
-			lock (Recorder.received)
-			{
-				Assert.Equal(new object[] { 10, "a" }, Decode(Recorder.received[0]));
-				Assert.Equal(new object[] { 13 }, Decode(Recorder.received[1]));
-				Assert.Equal(new object[] { 1, true }, Decode(Recorder.received[2]));
-			}
 			connection.Close();
+			Assert.False(connection.IsOpen);
+
+			Assert.True(server.Wait(5000));
+			Assert.Equal(3, server.Result.Count);
+			Assert.Equal(new object[] { 10, "a" }, Decode(server.Result[0]));
+			Assert.Equal(new object[] { 13 }, Decode(server.Result[1]));
+			Assert.Equal(new object[] { 1, true }, Decode(server.Result[2]));
 		}
 		finally
 		{
-			server.Stop();
+			listener.Stop();
 		}
 	}
 }

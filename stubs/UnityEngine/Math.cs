@@ -276,6 +276,7 @@ namespace UnityEngine
 		public static float Floor(float f) { return (float)Math.Floor(f); }
 		public static float Ceil(float f) { return (float)Math.Ceiling(f); }
 		public static int Abs(int v) { return Math.Abs(v); }
+		public static float Min(float a, float b) { return a < b ? a : b; }
 		public static float Max(float a, float b) { return a > b ? a : b; }
 
 		public static float Clamp(float value, float min, float max)
@@ -307,6 +308,11 @@ namespace UnityEngine
 			this.y = y;
 			this.width = width;
 			this.height = height;
+		}
+
+		public bool Overlaps(Rect other)
+		{
+			return other.x < x + width && other.x + other.width > x && other.y < y + height && other.y + other.height > y;
 		}
 	}
 

@@ -24,6 +24,8 @@ namespace UnityEngine
 	public class Collider2D : Behaviour
 	{
 		public bool isTrigger;
+		internal Rigidbody2D body;
+		internal Rect bounds;
 	}
 
 	public class CircleCollider2D : Collider2D
@@ -112,6 +114,8 @@ namespace UnityEngine
 				{
 					if (c.enabled)
 					{
+						c.body = body;
+						c.bounds = Bounds(c);
 						colliders.Add(c);
 					}
 				}
@@ -124,13 +128,9 @@ namespace UnityEngine
 				{
 					Collider2D a = colliders[i];
 					Collider2D b = colliders[j];
-					if (a.gameObject == b.gameObject || ignored.Contains((a, b)))
-					{
-						continue;
-					}
-					Rigidbody2D bodyA = a.GetComponent<Rigidbody2D>();
-					Rigidbody2D bodyB = b.GetComponent<Rigidbody2D>();
-					if (bodyA == null && bodyB == null)
+					Rigidbody2D bodyA = a.body;
+					Rigidbody2D bodyB = b.body;
+					if ((bodyA == null && bodyB == null) || a.gameObject == b.gameObject || !a.bounds.Overlaps(b.bounds) || ignored.Contains((a, b)))
 					{
 						continue;
 					}
@@ -166,6 +166,30 @@ namespace UnityEngine
 				}
 			}
 			touching = now;
+		}
+
+		/// <summary>
+		/// The box around the collider, in world units.
+		/// </summary>
+		static Rect Bounds(Collider2D c)
+		{
+			Vector2 origin = c.transform.position;
+			CircleCollider2D circle = c as CircleCollider2D;
+			if (circle != null)
+			{
+				return new Rect(origin.x - circle.radius, origin.y - circle.radius, 2f * circle.radius, 2f * circle.radius);
+			}
+			EdgeCollider2D edge = (EdgeCollider2D)c;
+			float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
+			foreach (Vector2 p in edge.points)
+			{
+				minX = Mathf.Min(minX, p.x);
+				minY = Mathf.Min(minY, p.y);
+				maxX = Mathf.Max(maxX, p.x);
+				maxY = Mathf.Max(maxY, p.y);
+			}
+			float r = edge.edgeRadius;
+			return new Rect(origin.x + minX - r, origin.y + minY - r, maxX - minX + 2f * r, maxY - minY + 2f * r);
 		}
 
 		/// <summary>

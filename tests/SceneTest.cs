@@ -1,0 +1,62 @@
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Runs the scenes that the start builds, from fresh settings.
+/// </summary>
+public abstract class SceneTest : IDisposable
+{
+	protected SceneTest()
+	{
+		PlayerPrefs.DeleteAll();
+		Engine.errors = 0;
+	}
+
+	public virtual void Dispose()
+	{
+		Assert.Equal(0, Engine.errors);
+	}
+
+	protected static T Find<T>(string name) where T : class
+	{
+		return GameObject.Find(name).GetComponent<T>();
+	}
+
+	protected static RaceCar Player { get { return Find<RaceCar>("Player"); } }
+	protected static Game Race { get { return Find<Game>("Track"); } }
+	protected static Track Track { get { return Find<Track>("Track"); } }
+
+	protected static void Load(string scene, int seed = 77)
+	{
+		PlayerPrefs.SetInt("seed", seed);
+		Host.Load(scene);
+	}
+
+	/// <summary>
+	/// Steps until done or the time is up; false when the time ran out.
+	/// </summary>
+	protected static bool RunUntil(Func<bool> done, float seconds)
+	{
+		for (float t = 0f; t < seconds; t += Engine.fixedDeltaTime)
+		{
+			if (done())
+			{
+				return true;
+			}
+			Host.Run(Engine.fixedDeltaTime);
+		}
+		return done();
+	}
+
+	protected static void RunToRaceStart()
+	{
+		Assert.True(RunUntil(() => Race.IsRaceOn(), 8f));
+	}
+
+	protected static float SliderValue(string name)
+	{
+		return Find<Slider>(name).value;
+	}
+}
