@@ -50,6 +50,23 @@ public abstract class SceneTest : IDisposable
 		return done();
 	}
 
+	/// <summary>
+	/// Moves the player ahead along the track every fifth step until done, at about the drones'
+	/// pace, so that the track keeps growing ahead of it.
+	/// </summary>
+	protected static bool AdvanceUntil(Func<bool> done, float seconds)
+	{
+		int step = 0;
+		return RunUntil(() =>
+		{
+			if (step++ % 5 == 0)
+			{
+				Player.ForceAdvance();
+			}
+			return done();
+		}, seconds);
+	}
+
 	protected static void RunToRaceStart()
 	{
 		Assert.True(RunUntil(() => Race.IsRaceOn(), 8f));

@@ -87,7 +87,7 @@ namespace UnityEngine
 			foreach (Component c in go.components.ToArray())
 			{
 				MonoBehaviour b = c as MonoBehaviour;
-				if (b != null && Live(b))
+				if (b is not null && Live(b))
 				{
 					Call(b, message, args);
 				}
@@ -159,7 +159,7 @@ namespace UnityEngine
 		{
 			o.destroyed = true;
 			GameObject go = o as GameObject;
-			if (go != null)
+			if (go is not null)
 			{
 				foreach (Transform child in go.transform.children.ToArray())
 				{
@@ -174,7 +174,7 @@ namespace UnityEngine
 				return;
 			}
 			Component component = o as Component;
-			if (component != null)
+			if (component is not null)
 			{
 				component.gameObject.components.Remove(component);
 				behaviours.Remove(component as MonoBehaviour);

@@ -78,7 +78,7 @@ namespace UnityEngine
 
 		public bool activeInHierarchy
 		{
-			get { return active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
+			get { return active && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy); }
 		}
 
 		public void SetActive(bool value)
@@ -92,7 +92,7 @@ namespace UnityEngine
 			c.gameObject = this;
 			components.Add(c);
 			MonoBehaviour b = c as MonoBehaviour;
-			if (b != null)
+			if (b is not null)
 			{
 				Engine.behaviours.Add(b);
 			}
@@ -155,10 +155,10 @@ namespace UnityEngine
 
 		public T GetComponentInParent<T>() where T : class
 		{
-			for (Transform t = transform; t != null; t = t.parent)
+			for (Transform t = transform; t is not null; t = t.parent)
 			{
 				T c = t.gameObject.GetComponent<T>();
-				if (c != null)
+				if (c is not null)
 				{
 					return c;
 				}
@@ -236,8 +236,8 @@ namespace UnityEngine
 
 		public Vector3 position
 		{
-			get { return _parent == null ? localPosition : _parent.position + localPosition; }
-			set { localPosition = _parent == null ? value : value - _parent.position; }
+			get { return _parent is null ? localPosition : _parent.position + localPosition; }
+			set { localPosition = _parent is null ? value : value - _parent.position; }
 		}
 
 		public Vector3 up { get { return rotation * Vector3.up; } }
@@ -256,12 +256,12 @@ namespace UnityEngine
 		public void SetParent(Transform p)
 		{
 			Vector3 world = position;
-			if (_parent != null)
+			if (_parent is not null)
 			{
 				_parent.children.Remove(this);
 			}
 			_parent = p;
-			if (p != null)
+			if (p is not null)
 			{
 				p.children.Add(this);
 			}
@@ -270,12 +270,12 @@ namespace UnityEngine
 
 		public int GetSiblingIndex()
 		{
-			return _parent == null ? Engine.objects.IndexOf(gameObject) : _parent.children.IndexOf(this);
+			return _parent is null ? Engine.objects.IndexOf(gameObject) : _parent.children.IndexOf(this);
 		}
 
 		public void SetSiblingIndex(int index)
 		{
-			if (_parent == null)
+			if (_parent is null)
 			{
 				return;
 			}

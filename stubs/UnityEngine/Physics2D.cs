@@ -102,7 +102,7 @@ namespace UnityEngine
 					continue;
 				}
 				Rigidbody2D body = go.GetComponent<Rigidbody2D>();
-				if (body != null)
+				if (body is not null)
 				{
 					body.velocity += (body.force / body.mass + gravity * body.gravityScale) * dt;
 					body.force = Vector2.zero;
@@ -130,7 +130,7 @@ namespace UnityEngine
 					Collider2D b = colliders[j];
 					Rigidbody2D bodyA = a.body;
 					Rigidbody2D bodyB = b.body;
-					if ((bodyA == null && bodyB == null) || a.gameObject == b.gameObject || !a.bounds.Overlaps(b.bounds) || ignored.Contains((a, b)))
+					if ((bodyA is null && bodyB is null) || a.gameObject == b.gameObject || !a.bounds.Overlaps(b.bounds) || ignored.Contains((a, b)))
 					{
 						continue;
 					}
@@ -157,7 +157,7 @@ namespace UnityEngine
 					}
 					// The normal points from b to a; each body leaves the overlap, half each when
 					// both move.
-					float share = bodyA != null && bodyB != null ? 0.5f : 1f;
+					float share = bodyA is not null && bodyB is not null ? 0.5f : 1f;
 					PushOut(bodyA, normal, depth * share);
 					PushOut(bodyB, normal * -1f, depth * share);
 					string collision = stay ? "OnCollisionStay2D" : "OnCollisionEnter2D";
@@ -175,7 +175,7 @@ namespace UnityEngine
 		{
 			Vector2 origin = c.transform.position;
 			CircleCollider2D circle = c as CircleCollider2D;
-			if (circle != null)
+			if (circle is not null)
 			{
 				return new Rect(origin.x - circle.radius, origin.y - circle.radius, 2f * circle.radius, 2f * circle.radius);
 			}
@@ -197,7 +197,7 @@ namespace UnityEngine
 		/// </summary>
 		static void PushOut(Rigidbody2D body, Vector2 normal, float distance)
 		{
-			if (body == null)
+			if (body is null)
 			{
 				return;
 			}
@@ -217,19 +217,19 @@ namespace UnityEngine
 		{
 			normal = point = Vector2.zero;
 			depth = 0f;
-			if (a == null)
+			if (a is null)
 			{
 				return false;
 			}
 			Vector2 centre = a.transform.position;
 			CircleCollider2D circle = b as CircleCollider2D;
-			if (circle != null)
+			if (circle is not null)
 			{
 				Vector2 other = circle.transform.position;
 				return Touch(centre, a.radius, other, circle.radius, ref normal, ref point, ref depth);
 			}
 			EdgeCollider2D edge = b as EdgeCollider2D;
-			if (edge == null || edge.points.Length < 2)
+			if (edge is null || edge.points.Length < 2)
 			{
 				return false;
 			}
