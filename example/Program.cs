@@ -23,8 +23,12 @@ public static class Host
 			Console.WriteLine("> " + command);
 			Console.Write(Screen());
 		}
-		File.WriteAllBytes("screen.png", GameObject.Find("PixelScreen").GetComponent<PixelDrawTrack>().TextureDraw.Texture.EncodeToPNG());
-		Console.WriteLine("screen.png written");
+		TextureDraw screen = GameObject.Find("PixelScreen").GetComponent<PixelDrawTrack>().TextureDraw;
+		if (screen != null)
+		{
+			File.WriteAllBytes("screen.png", screen.Texture.EncodeToPNG());
+			Console.WriteLine("screen.png written");
+		}
 		return Engine.errors > 0 ? 1 : 0;
 	}
 
@@ -125,7 +129,8 @@ public static class Host
 	}
 
 	/// <summary>
-	/// Unloads the scene and builds the one of that name.
+	/// Unloads the scene, builds the one of that name and runs its first step, so that its
+	/// buttons work from the start.
 	/// </summary>
 	public static void Load(string scene)
 	{
@@ -138,6 +143,7 @@ public static class Host
 		{
 			Scenes.Menu();
 		}
+		Engine.Step();
 	}
 }
 

@@ -24,6 +24,10 @@ public class TextureDrawTests
 		Assert.Equal(red, At(pd, 3, 0));
 		Assert.Equal(Color.black, At(pd, 3, 1));
 
+		pd.DrawCurve(0, 2, 10, 2, 5, 12, red);
+		Assert.Equal(red, At(pd, 4, 6));
+		Assert.Equal(Color.black, At(pd, 5, 2));
+
 		pd.DrawCircle(8, 8, 4, blue);
 		Assert.Equal(blue, At(pd, 12, 8));
 		Assert.Equal(blue, At(pd, 8, 4));

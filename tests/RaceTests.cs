@@ -38,6 +38,10 @@ public class RaceTests : SceneTest
 			Assert.True(Vector3.Distance(Track.TrackPoints[7 + 3 * i].point, cars[i].transform.position) < 0.5f);
 		}
 		Assert.True(cars[0].trackPosition.segment.id < Track.TrackSegments.Last().id - 4);
+		TrackObject[] decorations = Track.GetComponentsInChildren<TrackObject>();
+		Assert.NotEmpty(decorations);
+		Assert.All(decorations, o => Assert.Contains(o.type, new[] { "track_arrow", "speed_pad", "item_pickup", "item_pickup_round" }));
+		Assert.All(decorations, o => Assert.True(o.GetComponent<CircleCollider2D>().isTrigger));
 
 		Assert.Equal(layout, ReadyLayout(77));
 		Assert.NotEqual(layout, ReadyLayout(78));
@@ -121,6 +125,8 @@ public class RaceTests : SceneTest
 		Assert.True(last.travel > 0f && last.time > 0f);
 		Assert.Equal(Mathf.Floor(last.travel / last.time), last.speed);
 		Assert.True(last.timeInLead > 0f);
+		// Segments far behind are gone.
+		Assert.True(Track.TrackSegments[0].id > 8);
 		Assert.Equal(3f, Player.leadMultiplier);
 		float bonus = last.travel / 5f + Mathf.Lerp(0, 500, last.speed / 100) + (last.damage == 0 ? 500 : 0);
 		Assert.True(Player.score - score >= bonus * Player.baseMultiplier * multiplier - 0.01f);
