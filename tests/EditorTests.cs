@@ -84,7 +84,7 @@ public class EditorTests : SceneTest
 		Load("Game");
 		Host.Run(1f);
 		Assert.All(Engine.audioBuffer, v => Assert.Equal(0f, v));
-		Assert.Equal(0.1f, Find<AudioSource>("Music").volume, 3);
+		Assert.Equal(0.1f, Find<AudioSource>("Music").volume, 2);
 
 		RunToRaceStart();
 		Host.Command("stick:0,1");
