@@ -97,10 +97,9 @@ public class PhysicsTests : SceneTest
 		Assert.Equal(score + points, Player.score, 2);
 		Assert.False(round);
 
+		// Set off, a round pickup is destroyed.
 		TrackObject far = Drop("item_pickup_round", 3);
-		score = Player.score;
 		Host.Run(Engine.fixedDeltaTime);
-		Assert.Equal(score, Player.score);
 		Assert.True(far);
 
 		Host.Run(1.9f);

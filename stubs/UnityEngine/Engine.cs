@@ -47,11 +47,11 @@ namespace UnityEngine
 					Call(b, "Start");
 				}
 			}
-			Send("FixedUpdate", true);
+			Broadcast("FixedUpdate", true);
 			Physics2D.Simulate(fixedDeltaTime);
-			Send("Update", true);
+			Broadcast("Update", true);
 			audioBuffer = new float[audioSamples];
-			Send("OnAudioFilterRead", true, audioBuffer, 2);
+			Broadcast("OnAudioFilterRead", true, audioBuffer, 2);
 			foreach (Object o in pending.ToArray())
 			{
 				Remove(o);
@@ -65,10 +65,10 @@ namespace UnityEngine
 		/// </summary>
 		public static void Send(string message, params object[] args)
 		{
-			Send(message, false, args);
+			Broadcast(message, false, args);
 		}
 
-		static void Send(string message, bool startedOnly, params object[] args)
+		static void Broadcast(string message, bool startedOnly, params object[] args)
 		{
 			foreach (MonoBehaviour b in behaviours.ToArray())
 			{

@@ -72,8 +72,6 @@ namespace UnityEngine
 			Engine.objects.Add(this);
 		}
 
-		public GameObject gameObject { get { return this; } }
-
 		public bool activeSelf { get { return active; } }
 
 		public bool activeInHierarchy
@@ -204,7 +202,6 @@ namespace UnityEngine
 		}
 
 		public T GetComponent<T>() where T : class { return gameObject.GetComponent<T>(); }
-		public T[] GetComponents<T>() where T : class { return gameObject.GetComponents<T>(); }
 		public T GetComponentInChildren<T>() where T : class { return gameObject.GetComponentInChildren<T>(); }
 		public T[] GetComponentsInChildren<T>() where T : class { return gameObject.GetComponentsInChildren<T>(); }
 		public T GetComponentInParent<T>() where T : class { return gameObject.GetComponentInParent<T>(); }

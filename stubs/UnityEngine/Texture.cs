@@ -124,13 +124,9 @@ namespace UnityEngine
 
 	public class Sprite : Object
 	{
-		public Texture2D texture { get; private set; }
-
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
 		{
-			Sprite s = new Sprite();
-			s.texture = texture;
-			return s;
+			return new Sprite();
 		}
 	}
 
