@@ -3,6 +3,7 @@
 // screen shows.
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -67,28 +68,27 @@ public static class Host
 	/// </summary>
 	public static void Press(string button)
 	{
-		foreach (MonoBehaviour ui in new MonoBehaviour[] { Find<MenuUI>(), Find<RaceUI>() })
+		foreach (GameObject root in Roots())
 		{
-			MethodInfo m = ui == null ? null : ui.GetType().GetMethod(button, Type.EmptyTypes);
-			if (m != null)
+			foreach (MonoBehaviour ui in new MonoBehaviour[] { root.GetComponent<MenuUI>(), root.GetComponent<RaceUI>() })
 			{
-				m.Invoke(ui, null);
-				return;
+				MethodInfo m = ui == null ? null : ui.GetType().GetMethod(button, Type.EmptyTypes);
+				if (m != null)
+				{
+					m.Invoke(ui, null);
+					return;
+				}
 			}
 		}
 		throw new ArgumentException("No button " + button);
 	}
 
-	static T Find<T>() where T : Component
+	/// <summary>
+	/// The active objects that hold the scene's UI.
+	/// </summary>
+	static GameObject[] Roots()
 	{
-		foreach (GameObject go in new[] { GameObject.Find("Menu"), GameObject.Find("Canvas") })
-		{
-			if (go != null && go.GetComponent<T>() != null)
-			{
-				return go.GetComponent<T>();
-			}
-		}
-		return null;
+		return new[] { GameObject.Find("Menu"), GameObject.Find("Canvas") }.Where(go => go != null).ToArray();
 	}
 
 	static void LoadRequested()
@@ -107,12 +107,8 @@ public static class Host
 	public static string Screen()
 	{
 		string s = string.Empty;
-		foreach (GameObject root in new[] { GameObject.Find("Menu"), GameObject.Find("Canvas") })
+		foreach (GameObject root in Roots())
 		{
-			if (root == null)
-			{
-				continue;
-			}
 			foreach (Text t in root.GetComponentsInChildren<Text>())
 			{
 				if (t.enabled && t.text != string.Empty)
@@ -176,6 +172,18 @@ public static class Scenes
 		return s;
 	}
 
+	/// <summary>
+	/// The PixelScreen that draws the track, and the Track object.
+	/// </summary>
+	static GameObject ScreenAndTrack()
+	{
+		GameObject screen = Add("PixelScreen");
+		screen.AddComponent<Image>();
+		GameObject trackObject = Add("Track");
+		screen.AddComponent<PixelDrawTrack>().track = trackObject.AddComponent<Track>();
+		return trackObject;
+	}
+
 	static RaceCar Car(string name, GameObject track, float x, bool drone)
 	{
 		RaceCar car = Add<RaceCar>(name, track);
@@ -189,12 +197,7 @@ public static class Scenes
 
 	public static void Game()
 	{
-		GameObject screen = Add("PixelScreen");
-		screen.AddComponent<Image>();
-		PixelDrawTrack draw = screen.AddComponent<PixelDrawTrack>();
-
-		GameObject trackObject = Add("Track");
-		draw.track = trackObject.AddComponent<Track>();
+		GameObject trackObject = ScreenAndTrack();
 		Game game = trackObject.AddComponent<Game>();
 		trackObject.AddComponent<RandomTrack>();
 		Segment(trackObject, TrackSegment.TrackSegmentType.START, Vector3.zero);
@@ -246,13 +249,8 @@ public static class Scenes
 
 	public static void Menu()
 	{
-		GameObject screen = Add("PixelScreen");
-		screen.AddComponent<Image>();
-		PixelDrawTrack draw = screen.AddComponent<PixelDrawTrack>();
-
 		// A small closed track inside the screen's 5 by 7.5 units.
-		GameObject trackObject = Add("Track");
-		draw.track = trackObject.AddComponent<Track>();
+		GameObject trackObject = ScreenAndTrack();
 		TrackSegment[] segments = new TrackSegment[] {
 			Segment(trackObject, TrackSegment.TrackSegmentType.START, new Vector3(1.2f, 1f, 0f)),
 			Segment(trackObject, TrackSegment.TrackSegmentType.ARC_RIGHT, Vector3.zero),

@@ -13,12 +13,6 @@ public class EditorTests : SceneTest
 		base.Dispose();
 	}
 
-	static string Layout()
-	{
-		return string.Join(" ", Track.TrackSegments.Select(s =>
-			s.segmentType + "/" + s.length + "/" + s.arc + "/" + s.startRadius + "/" + s.endRadius + "/" + s.trackWidth + "/" + s.innerRail + "/" + s.outerRail + "/" + s.splitWidth));
-	}
-
 	[Fact]
 	public void TrackTemplateDrawsTheLinesOfItsPath()
 	{
@@ -62,10 +56,10 @@ public class EditorTests : SceneTest
 		Assert.False(File.Exists(file));
 
 		Application.isEditor = true;
-		string layout = Layout();
+		string layout = Layout(Track.TrackSegments);
 		Track.SaveFile();
 		Track.LoadFile();
-		Assert.Equal(layout, Layout());
+		Assert.Equal(layout, Layout(Track.TrackSegments));
 		Assert.Equal(4, Track.GetComponentsInChildren<TrackSegment>().Length);
 		Assert.True(Track.IsTrackReady());
 		Assert.True(Track.TrackPoints.Count > 16);

@@ -14,17 +14,11 @@ public class RaceTests : SceneTest
 		base.Dispose();
 	}
 
-	static string Layout()
-	{
-		return string.Join(" ", Track.TrackSegments.Take(8).Select(s =>
-			s.segmentType + "/" + s.length + "/" + s.arc + "/" + s.startRadius + "/" + s.trackWidth + "/" + s.innerRail + "/" + s.splitWidth));
-	}
-
 	static string ReadyLayout(int seed)
 	{
 		Load("Game", seed);
 		Assert.True(RunUntil(() => Race.IsGameReady(), 2f));
-		return Layout();
+		return Layout(Track.TrackSegments.Take(8));
 	}
 
 	[Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -27,6 +29,15 @@ public abstract class SceneTest : IDisposable
 	protected static RaceCar Player { get { return Find<RaceCar>("Player"); } }
 	protected static Game Race { get { return Find<Game>("Track"); } }
 	protected static Track Track { get { return Find<Track>("Track"); } }
+
+	/// <summary>
+	/// The shape fields of the segments, as text.
+	/// </summary>
+	protected static string Layout(IEnumerable<TrackSegment> segments)
+	{
+		return string.Join(" ", segments.Select(s =>
+			s.segmentType + "/" + s.length + "/" + s.arc + "/" + s.startRadius + "/" + s.endRadius + "/" + s.trackWidth + "/" + s.innerRail + "/" + s.outerRail + "/" + s.splitWidth));
+	}
 
 	protected static void Load(string scene, int seed = 77)
 	{
