@@ -29,6 +29,8 @@ public class BulletManager
             bullet = availableBullets.Pop();
             // A reused bullet restarts its lifetime count from zero.
             bullet.timeAlive = 0;
+            // It starts at rest, so Update launches it along its new direction.
+            bullet.rigidBody.velocity = Vector2.zero;
             bullet.gameObject.SetActive(true);
             activeBullets.Add(bullet);
             return bullet;

@@ -78,6 +78,8 @@ public class ParticleManager
 		p.interpolateRadius = 0;
 		p.delay = 0;
 		p.shape = Particle.ParticleShape.Pixel;
+		p.radius = radius;
+		p.length = 0;
 
 		int degrees = 0;
 		float speed = 0;

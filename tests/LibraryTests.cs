@@ -123,6 +123,18 @@ public class ParticleTests
 		Assert.Empty(pm.particles);
 		Assert.Same(p, pm.inActiveParticles.Peek());
 		Assert.Same(p, pm.CreateParticle(0, Vector2.zero, 1f, Color.red));
+
+		// A fireworks line and a circle come back as what CreateParticle asks for.
+		pm.UpdateParticles(1f);
+		pm.CreateFireworks(1, Vector3.zero, 1, 0.5f);
+		pm.UpdateParticles(2f);
+		Assert.Same(p, pm.CreateParticle(0, Vector2.zero, 1f, Color.red, 0.3f));
+		pm.UpdateParticles(0.5f);
+		Assert.Equal((Particle.ParticleShape.Circle, 0.3f), (p.shape, p.radius));
+		pm.UpdateParticles(0.5f);
+		Assert.Same(p, pm.CreateParticle(0, Vector2.zero, 1f, Color.red));
+		pm.UpdateParticles(0.5f);
+		Assert.Equal((Particle.ParticleShape.Pixel, 0f), (p.shape, p.radius));
 	}
 
 	[Fact]

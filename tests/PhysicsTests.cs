@@ -130,9 +130,11 @@ public class PhysicsTests : SceneTest
 		Assert.DoesNotContain(bullet, BulletManager.Instance.activeBullets);
 		Assert.False(bullet.gameObject.activeSelf);
 
-		Assert.Same(bullet, Bullet.Create(new Vector3(1f, 1f, 0f), Vector3.up));
+		Assert.Same(bullet, Bullet.Create(new Vector3(1f, 1f, 0f), Vector3.right));
 		Assert.True(bullet.gameObject.activeSelf);
 		Assert.Equal(0f, bullet.timeAlive);
 		Assert.Equal(new Vector3(1f, 1f, 0f), bullet.gameObject.transform.position);
+		bullet.Update(Engine.fixedDeltaTime);
+		Assert.Equal(new Vector2(300f, 0f), bullet.rigidBody.velocity);
 	}
 }

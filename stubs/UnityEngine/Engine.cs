@@ -205,7 +205,7 @@ namespace UnityEngine
 
 	public enum KeyCode
 	{
-		A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
+		A, E, L, Q, R, S, W, X, Z
 	}
 
 	public static class Input

@@ -262,7 +262,6 @@ namespace UnityEngine
 
 		public override bool Equals(object other) { return other is Color && this == (Color)other; }
 		public override int GetHashCode() { return HashCode.Combine(r, g, b, a); }
-		public override string ToString() { return string.Format("RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a); }
 	}
 
 	public static class Mathf

@@ -202,7 +202,6 @@ namespace UnityEngine
 		}
 
 		public T GetComponent<T>() where T : class { return gameObject.GetComponent<T>(); }
-		public T GetComponentInChildren<T>() where T : class { return gameObject.GetComponentInChildren<T>(); }
 		public T[] GetComponentsInChildren<T>() where T : class { return gameObject.GetComponentsInChildren<T>(); }
 		public T GetComponentInParent<T>() where T : class { return gameObject.GetComponentInParent<T>(); }
 	}
