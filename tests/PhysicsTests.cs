@@ -4,19 +4,13 @@ using Xunit;
 
 public class PhysicsTests : SceneTest
 {
-	static void Hold(Vector3 direction)
-	{
-		Joystick stick = Find<Joystick>("Fixed Joystick");
-		stick.Horizontal = direction.x;
-		stick.Vertical = direction.y;
-	}
-
 	[Fact]
 	public void ARailHitSparksAndDamagesUntilTheCarExplodes()
 	{
 		Load("Game");
 		RunToRaceStart();
-		Hold(Player.trackPosition.sideDir);
+		Vector3 side = Player.trackPosition.sideDir;
+		Host.Command("stick:" + side.x + "," + side.y);
 		Assert.True(RunUntil(() => Player.currentArmor() < 100f, 5f));
 		Assert.Contains(Player.particles.particles, p => p.shape == Particle.ParticleShape.Pixel && p.clr != Color.yellow);
 
