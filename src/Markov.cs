@@ -87,8 +87,7 @@ public class Markov {
 				if (beg < 0) {
 					beg = 0;
 				}
-				// _chain never changes in the loop and has length order, so the key is always the
-				// same starting n-gram.
+				// _chain is always order long, so the key is the whole of it: the word's last n-gram.
 				string _link = _chain.Substring (beg, order);
 				if (!chains.ContainsKey (_link)) {
 					break;
@@ -97,11 +96,15 @@ public class Markov {
 				if (chains.TryGetValue (_link, out _gram)) {
 					int rnd  = _random.Next () % _gram.Count;
 					word += _gram [rnd];
+					_chain += _gram [rnd];
+					_chain = _chain.Substring (_chain.Length - order);
 				}
 			}
 
-			// The outer loop always runs just once; the 100-try limit is never reached.
-			break;
+			// A sample whose n-gram has no continuation gives no word; another sample is tried.
+			if (word.Length > 0) {
+				break;
+			}
 		}
 
 		used.Add (word);

@@ -52,9 +52,9 @@ public class ParticleManager
 	// 8 burst x8
 	public Particle CreateParticle( int typ, Vector2 pos, float ttl, Color clr, float radius = 0f, int rotation = 0 )
 	{
-		// The cap counts pooled and live particles together, so a full pool still refuses new
-		// ones.
-		if ( this.inActiveParticles.Count + this.particles.Count >= MAX_PARTICLES )
+		// The cap counts live particles; a new one is only allocated when the pool is empty, so
+		// live and pooled together never pass it either.
+		if ( this.particles.Count >= MAX_PARTICLES )
 		{
 			// drop particle
 			return null;
@@ -100,24 +100,24 @@ public class ParticleManager
 				break;
 			case 3:	// burst left&right
 				{
-					// Gives 0 or 120 degrees, offset by rotation.
-					degrees = ( r.Next( 0, 2 ) * 120 ) + rotation;
+					// Gives 0 or 180 degrees, offset by rotation.
+					degrees = ( r.Next( 0, 2 ) * 180 ) + rotation;
 					speed = r.Next( 30, 100 );
 				}
 				break;
 
 			case 4:	// burst x
 				{
-					// Gives 0, 90 or 180 degrees, never 270.
-					degrees = ( r.Next( 0, 3 ) * 90 ) + rotation;
+					// Gives 0, 90, 180 or 270 degrees.
+					degrees = ( r.Next( 0, 4 ) * 90 ) + rotation;
 					speed = r.Next( 30, 100 );
 				}
 				break;
 
 			case 8: // burst x8 
 				{
-					// Gives 0..270 in 45-degree steps, never 315.
-					degrees = r.Next( 0, 7 ) * 45 + rotation;
+					// Gives 0..315 in 45-degree steps.
+					degrees = r.Next( 0, 8 ) * 45 + rotation;
 					speed = r.Next( 30, 100 );
 				}
 				break;

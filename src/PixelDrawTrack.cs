@@ -606,15 +606,14 @@ public class PixelDrawTrack : MonoBehaviour
 
 	public void DrawShapeObject( Vector3 s, float a, PixelShapes.ShapeObject obj )
 	{
+		// The angle advances once per draw, so all shapes turn together.
+		if ( obj.rotate != 0 )
+		{
+			float dt = Time.deltaTime;
+			obj.angle += obj.rotate * dt;
+		}
 		foreach ( var shape in obj.shapes )
 		{
-			// The angle advances once per shape, so an object with n shapes spins n times as fast,
-			// and each shape gets a different angle.
-			if ( obj.rotate != 0 )
-			{
-				float dt = Time.deltaTime;
-				obj.angle += obj.rotate * dt;
-			}
 			DrawShape( s, obj.angle + a, shape, obj.color );
 		}
 	}

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 /// <summary>
@@ -89,16 +90,16 @@ public class PixelShapes
 				obj = new ShapeObject();
 				this.shapeObjects[value] = obj;
 			}
-			if ( line.StartsWith( "rotate:" ) ) { obj.rotate = float.Parse( value ); }
+			if ( line.StartsWith( "rotate:" ) ) { obj.rotate = float.Parse( value, CultureInfo.InvariantCulture ); }
 			if ( line.StartsWith( "shape:" ) )
 			{
 				shape = new Shape();
 				obj.shapes.Add( shape );
 			}
 			if ( line.StartsWith( "color:" ) ) { shape.color = TextureDraw.Palette16.Instance.GetColor( value ); }
-			if ( line.StartsWith( "scale:" ) ) { shape.scale = float.Parse( value ); }
-			if ( line.StartsWith( "angle:" ) ) { shape.angle = float.Parse( value ); }
-			if ( line.StartsWith( "circle:" ) ) { shape.circle = float.Parse( value ); }
+			if ( line.StartsWith( "scale:" ) ) { shape.scale = float.Parse( value, CultureInfo.InvariantCulture ); }
+			if ( line.StartsWith( "angle:" ) ) { shape.angle = float.Parse( value, CultureInfo.InvariantCulture ); }
+			if ( line.StartsWith( "circle:" ) ) { shape.circle = float.Parse( value, CultureInfo.InvariantCulture ); }
 			if ( line.StartsWith( "offset:" ) ) { shape.offset = ParsePoint( value ); }
 			if ( line.StartsWith( "points:" ) )
 			{
@@ -116,7 +117,7 @@ public class PixelShapes
 	static Vector3 ParsePoint( string pair )
 	{
 		string[] xy = pair.Split( ',' );
-		return new Vector3( float.Parse( xy[0] ), float.Parse( xy[1] ), 0f );
+		return new Vector3( float.Parse( xy[0], CultureInfo.InvariantCulture ), float.Parse( xy[1], CultureInfo.InvariantCulture ), 0f );
 	}
 
 	/// <summary>

@@ -693,7 +693,7 @@ public class RaceCar : MonoBehaviour
         
         // Only a quarter of the way to the target angle is applied each step, which smooths the
         // rotation. angularVelocity is zeroed below so that physics does not add spin on top.
-        rigidBody.rotation = Mathf.Lerp(prevAngle, angle, 0.25f);
+        rigidBody.rotation = Mathf.LerpAngle(prevAngle, angle, 0.25f);
         targetPosition = base.transform.position + (anglePointForward.normalized * carSpeed * 0.35f);
 
         this.angle = angle;

@@ -465,8 +465,9 @@ public class RandomTrack : MonoBehaviour {
         int max = 8;
         int i = 0;
         bool trackChanged = false;
-        // Checks the oldest segment up to 8 times per call while at least 8 segments exist. The
-        // loop returns early when the oldest one is within 3 segments of the player.
+        // Checks the oldest segment up to 8 times per call while at least 8 segments exist, until
+        // it is removed. The loop returns early when the oldest one is within 3 segments of the
+        // player.
         while (s.Length >= max && i++ < max)
         {
             if (s[0] == playerSegment || s[0] == endSegment)
@@ -521,6 +522,8 @@ public class RandomTrack : MonoBehaviour {
                 {
                     track.RemoveSegment(s[0]);
                     trackChanged = true;
+                    // s still holds the removed segment first, so the loop stops here.
+                    break;
                 }
             }
             else

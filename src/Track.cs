@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 
 /// <summary>
 /// Owns the ordered TrackSegment children and the flat list of TrackPoints built from them; sibling
@@ -79,8 +80,11 @@ public class Track : MonoBehaviour {
 			
 		int minimumSegments = 3;
 
-		// Overwrites any startAngle loaded from a file before the first recompute.
-		startAngle = 88;
+		// A track with no startAngle, such as a random one, starts at 88; one loaded from a file
+		// keeps its own.
+		if (startAngle == 0) {
+			startAngle = 88;
+		}
 
 		if (GetComponent<RandomTrack>() != null) {
 			minimumSegments = 8;
@@ -500,39 +504,39 @@ public class Track : MonoBehaviour {
 				segment = go.AddComponent<TrackSegment>();
 				loadedSegments.Add(segment);
 
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				segment.segmentType = (TrackSegment.TrackSegmentType)(int)value;
 			}
 			if (line.StartsWith("arc:" )) {
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				segment.arc = (int)value;
 			}
 			if (line.StartsWith("length:" )) {
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				segment.length = value;
 			}
 			if (line.StartsWith("startRadius:" )) {
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				segment.startRadius = value;
 			}
 			if (line.StartsWith("endRadius:" )) {
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				segment.endRadius = value;
 			}
 			if (line.StartsWith("outerRail:" )) {
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				segment.outerRail = value;
 			}
 			if (line.StartsWith("innerRail:" )) {
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				segment.innerRail = value;
 			}
 			if (line.StartsWith("trackWidth:" )) {
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				segment.trackWidth = value;
 			}
 			if (line.StartsWith("splitWidth:" )) {
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				segment.splitWidth = value;
 			}						
 		}
@@ -567,7 +571,7 @@ public class Track : MonoBehaviour {
 			string[] parts = line.Split(':');
 			
 			if (line.StartsWith("startAngle:" )) {
-				float value = float.Parse(parts[1]);
+				float value = float.Parse(parts[1], CultureInfo.InvariantCulture);
 				startAngle = (int)value;
 			}
 		}
@@ -590,27 +594,27 @@ public class Track : MonoBehaviour {
 		
 		string path = Application.dataPath + "/Resources/tracks/" + filename + ".txt";
 		
-		StreamWriter writer = new StreamWriter(path);
+		using StreamWriter writer = new StreamWriter(path);
 		
 		// The file records only the last path part as the track name.
 		string[] fileparts = filename.Split('/');
 		string nicename = fileparts[fileparts.Length-1];
 		
 		writer.WriteLine("track: " + nicename);
-		writer.WriteLine("startAngle: " + startAngle);
+		writer.WriteLine("startAngle: " + startAngle.ToString(CultureInfo.InvariantCulture));
 		writer.WriteLine(string.Empty);
 		
 		foreach (TrackSegment segment in segments) {
 			
 			writer.WriteLine("segment: " + (int)segment.segmentType);
-			writer.WriteLine("  length: " + segment.length);
+			writer.WriteLine("  length: " + segment.length.ToString(CultureInfo.InvariantCulture));
 			writer.WriteLine("  arc: " + segment.arc);
-			writer.WriteLine("  startRadius: " + segment.startRadius);
-			writer.WriteLine("  endRadius: " + segment.endRadius);
-			writer.WriteLine("  innerRail: " + segment.innerRail);
-			writer.WriteLine("  outerRail: " + segment.outerRail);
-			writer.WriteLine("  trackWidth: " + segment.trackWidth);
-			writer.WriteLine("  splitWidth: " + segment.splitWidth);
+			writer.WriteLine("  startRadius: " + segment.startRadius.ToString(CultureInfo.InvariantCulture));
+			writer.WriteLine("  endRadius: " + segment.endRadius.ToString(CultureInfo.InvariantCulture));
+			writer.WriteLine("  innerRail: " + segment.innerRail.ToString(CultureInfo.InvariantCulture));
+			writer.WriteLine("  outerRail: " + segment.outerRail.ToString(CultureInfo.InvariantCulture));
+			writer.WriteLine("  trackWidth: " + segment.trackWidth.ToString(CultureInfo.InvariantCulture));
+			writer.WriteLine("  splitWidth: " + segment.splitWidth.ToString(CultureInfo.InvariantCulture));
 			writer.WriteLine(string.Empty);
 		}
 		

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Editor gizmo that draws a path from a Resources text asset. The file holds one command letter or
@@ -108,7 +109,10 @@ public class TrackTemplate : MonoBehaviour {
             // number-only lines repeat lastCmd.
             if (Array.IndexOf(commands, ss[0] ) != -1) {
                 cmd = ss[0];
-                ++i;
+                // A close-path command has no numbers, so the next line is a command again.
+                if (char.ToLower(cmd) != 'z') {
+                    ++i;
+                }
                 lastCmd = cmd;
             } else {
                 // is a number?
@@ -129,24 +133,24 @@ public class TrackTemplate : MonoBehaviour {
             case 'c':
                 // Reads six consecutive lines and leaves i on the last one, so the loop's ++i
                 // steps past it.
-                segment.coords[0] = float.Parse(list[i++].Trim());
-                segment.coords[1] = float.Parse(list[i++].Trim());
-                segment.coords[2] = float.Parse(list[i++].Trim());
-                segment.coords[3] = float.Parse(list[i++].Trim());
-                segment.coords[4] = float.Parse(list[i++].Trim());
-                segment.coords[5] = float.Parse(list[i].Trim());
+                segment.coords[0] = float.Parse(list[i++].Trim(), CultureInfo.InvariantCulture);
+                segment.coords[1] = float.Parse(list[i++].Trim(), CultureInfo.InvariantCulture);
+                segment.coords[2] = float.Parse(list[i++].Trim(), CultureInfo.InvariantCulture);
+                segment.coords[3] = float.Parse(list[i++].Trim(), CultureInfo.InvariantCulture);
+                segment.coords[4] = float.Parse(list[i++].Trim(), CultureInfo.InvariantCulture);
+                segment.coords[5] = float.Parse(list[i].Trim(), CultureInfo.InvariantCulture);
                 break;
 
             case 'L':
             case 'l':
-                segment.coords[0] = float.Parse(list[i++].Trim());
-                segment.coords[1] = float.Parse(list[i].Trim());
+                segment.coords[0] = float.Parse(list[i++].Trim(), CultureInfo.InvariantCulture);
+                segment.coords[1] = float.Parse(list[i].Trim(), CultureInfo.InvariantCulture);
                 break;
 
             case 'M':
             case 'm':
-                segment.coords[0] = float.Parse(list[i++].Trim());
-                segment.coords[1] = float.Parse(list[i].Trim());
+                segment.coords[0] = float.Parse(list[i++].Trim(), CultureInfo.InvariantCulture);
+                segment.coords[1] = float.Parse(list[i].Trim(), CultureInfo.InvariantCulture);
                 break;
 
             default:
@@ -156,6 +160,9 @@ public class TrackTemplate : MonoBehaviour {
         }
 
         }
+
+        // The key records the parsed path, so the next pass does not load it again.
+        hash = template + "_" + scale + "_" + path.Count;
 
         // adjust z so it renders on top of polygon meshes
         Vector3 cp = gameObject.transform.position;

@@ -81,6 +81,21 @@ public class RaceTests : SceneTest
 		Host.Command("stick:0,0");
 		Host.Run(0.5f);
 		Assert.InRange(Player.currentSpeed(), 0.1f, 0.75f);
+
+		// Each step the body turns the short way to the car's heading, also where the road bends
+		// the heading across 0/360.
+		Rigidbody2D body = Player.GetComponent<Rigidbody2D>();
+		float before = body.rotation, lastHeading = Player.CarRotation;
+		int crossings = 0;
+		Assert.True(AdvanceUntil(() =>
+		{
+			float heading = Player.CarRotation;
+			Assert.True(System.Math.Abs(Mathf.DeltaAngle(body.rotation, heading)) <= System.Math.Abs(Mathf.DeltaAngle(before, heading)) + 0.01f);
+			crossings += System.Math.Abs(heading - lastHeading) > 180f ? 1 : 0;
+			before = body.rotation;
+			lastHeading = heading;
+			return crossings == 2;
+		}, 30f));
 	}
 
 	[Fact]

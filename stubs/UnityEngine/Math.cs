@@ -292,6 +292,23 @@ namespace UnityEngine
 		{
 			return a + (b - a) * Clamp01(t);
 		}
+
+		/// <summary>
+		/// The shortest turn from current to target, in degrees from -180 to 180.
+		/// </summary>
+		public static float DeltaAngle(float current, float target)
+		{
+			float delta = (target - current) % 360f;
+			return delta > 180f ? delta - 360f : delta < -180f ? delta + 360f : delta;
+		}
+
+		/// <summary>
+		/// Lerp between angles that turns the short way across 0/360.
+		/// </summary>
+		public static float LerpAngle(float a, float b, float t)
+		{
+			return a + DeltaAngle(a, b) * Clamp01(t);
+		}
 	}
 
 	public struct Rect
