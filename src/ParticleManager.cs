@@ -127,7 +127,7 @@ public class ParticleManager
 		float dr = degrees * 0.017453292f;
 		Vector3 di = new Vector3( Mathf.Cos( dr ), Mathf.Sin( dr ), 0 );
 		// Speed 30..99 becomes 1.5..4.95 units per second; type 0 keeps speed 0 and stays put.
-		p.dir = (Vector2)di.normalized * speed * 0.05f;
+		p.dir = di.normalized * speed * 0.05f;
 
 		this.particles.Add( p );
 

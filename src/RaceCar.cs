@@ -462,7 +462,7 @@ public class RaceCar : MonoBehaviour
         if (_currentArmor <= 0f)
         {
             _currentArmor = 0f;
-            rigidBody.velocity = Vector3.Lerp((Vector3)rigidBody.velocity, Vector3.zero, 0.8f);
+            rigidBody.velocity = Vector3.Lerp(rigidBody.velocity, Vector3.zero, 0.8f);
         }
 
         // These counters tick down every physics step, and the "is" properties read them as true
@@ -817,7 +817,7 @@ public class RaceCar : MonoBehaviour
             fw *= 0.4f;
         }
 
-        rigidBody.AddForce((Vector2)transform.up * fw);
+        rigidBody.AddForce(transform.up * fw);
     }
 
     private void _decelerate(float delta)
@@ -932,7 +932,7 @@ public class RaceCar : MonoBehaviour
         // point.
         if (prevTrailPosition != Vector3.zero) {
             if (this.boost > 0f || (this._currentSpeed > 5f && _random.Next () % 20 == 0)) {
-                AddSparks ((Vector2) (transform.position + carShapeComputed[0]), 24);
+                AddSparks (transform.position + carShapeComputed[0], 24);
                 trailColor = TextureDraw.Palette16.Instance.pink;
             }
             Particle p = particles.CreateParticle (0, pos, 1.8f, trailColor);

@@ -15,7 +15,7 @@ public class TextureDraw {
         }
     
        private static Color RGB(int r,int g,int b) {
-            return new Color((float)r/255.0f, (float)g/255.0f, (float)b/255.0f);
+            return new Color(r/255.0f, g/255.0f, b/255.0f);
         }
     
         public Color[] colors = new Color[16] {
@@ -376,9 +376,9 @@ public class TextureDraw {
         
         // With the local buffer, pixels stay in bufferPixels until End copies them to the texture.
         if(enableLocalBuffer)
-            bufferPixels[((int)x)+((int)y)*width] = c;
+            bufferPixels[x+y*width] = c;
         else
-            texture.SetPixel((int)x,(int)y,c);
+            texture.SetPixel(x,y,c);
         stats.pixelsDrawn++;
     }
 
@@ -459,7 +459,7 @@ public class TextureDraw {
         int segments = 12;
         Vector2 prev = Vector2.zero;
         for(int i=0;i<segments;i++) {
-            float inc = ((float)i)/((float)(segments-1));
+            float inc = ((float)i)/(segments-1);
             Vector2 t = quadraticBezier(p0,p1,c,Mathf.Lerp(0f,1f,inc));
             if(i > 0) {
                 _DrawLine((int)prev.x,(int)prev.y,(int)t.x,(int)t.y,context.color);
@@ -480,7 +480,7 @@ public class TextureDraw {
         int segments = 12;
         Vector2 prev = Vector2.zero;
         for(int i=0;i<segments;i++) {
-            float inc = ((float)i)/((float)(segments-1));
+            float inc = ((float)i)/(segments-1);
             Vector2 c = Vector2.Lerp(c0,c1,inc);
             Vector2 t = quadraticBezier(p0,p1,c,Mathf.Lerp(0f,1f,inc));
             if(i > 0) {
@@ -575,7 +575,7 @@ public class TextureDraw {
     }
     
     public void Translate(int x, int y) {
-        context.matrix = context.matrix * Matrix4x4.Translate(new Vector3((float)x,(float)y,0));
+        context.matrix = context.matrix * Matrix4x4.Translate(new Vector3(x,y,0));
     }
     
     public void Scale(float s) {
@@ -751,7 +751,7 @@ public class TextureDraw {
             points[i] = _points[i];
             workVector.x = points[i].x;
             workVector.y = points[i].y;
-            Vector2 v = (Vector2)context.matrix.MultiplyPoint(workVector);          
+            Vector2 v = context.matrix.MultiplyPoint(workVector);          
             points[i] = v;
             // sy == -1 makes the first point the initial top. Later points must have a strictly
             // greater y, so on a tie the earliest index wins.
@@ -820,8 +820,8 @@ public class TextureDraw {
     /// </summary>
     Color _GetPixel(int x, int y) {
         if (enableLocalBuffer)
-            return bufferPixels[((int)x)+((int)y)*width];
-        return texture.GetPixel((int)x,(int)y);
+            return bufferPixels[x+y*width];
+        return texture.GetPixel(x,y);
     }
     
     /// <summary>

@@ -490,7 +490,7 @@ public class Track : MonoBehaviour {
 
 		string[] lines = text.Split('\n');
 		if (lines.Length == 1) {
-			TextAsset asset = (TextAsset)Resources.Load<TextAsset> ("tracks/" + text);
+			TextAsset asset = Resources.Load<TextAsset> ("tracks/" + text);
 			lines = asset.text.Split('\n');
 		}
 		

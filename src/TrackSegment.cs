@@ -163,8 +163,8 @@ public class TrackSegment : MonoBehaviour {
 
       float angle = baseAngle;
       Vector3 pos = Vector3.zero;
-			pos.x = (float)Mathf.Cos (angle * Mathf.Deg2Rad);
-			pos.y = (float)Mathf.Sin (angle * Mathf.Deg2Rad);
+			pos.x = Mathf.Cos (angle * Mathf.Deg2Rad);
+			pos.y = Mathf.Sin (angle * Mathf.Deg2Rad);
 
 			pos.Normalize ();
       pos *= trackPrecision;
@@ -207,8 +207,8 @@ public class TrackSegment : MonoBehaviour {
       angle += turn;
 
       Vector3 pos = Vector3.zero;
-			pos.x = (float)Mathf.Cos (angle * Mathf.Deg2Rad);
-			pos.y = (float)Mathf.Sin (angle * Mathf.Deg2Rad);
+			pos.x = Mathf.Cos (angle * Mathf.Deg2Rad);
+			pos.y = Mathf.Sin (angle * Mathf.Deg2Rad);
 			pos.Normalize ();
 
       pos *= radius;
@@ -288,8 +288,8 @@ public class TrackSegment : MonoBehaviour {
         // counter-clockwise
         Vector3 pos = Vector3.zero;
         float angleLeft = angle + deltaAngle;
-        pos.x = (float)Mathf.Cos (angleLeft * Mathf.Deg2Rad);
-        pos.y = (float)Mathf.Sin (angleLeft * Mathf.Deg2Rad);
+        pos.x = Mathf.Cos (angleLeft * Mathf.Deg2Rad);
+        pos.y = Mathf.Sin (angleLeft * Mathf.Deg2Rad);
         pos.Normalize ();
         pos *= step;
 
@@ -298,8 +298,8 @@ public class TrackSegment : MonoBehaviour {
         // clockwise
         pos = Vector3.zero;
         float angleRight = angle - deltaAngle;
-        pos.x = (float)Mathf.Cos (angleRight * Mathf.Deg2Rad);
-        pos.y = (float)Mathf.Sin (angleRight * Mathf.Deg2Rad);
+        pos.x = Mathf.Cos (angleRight * Mathf.Deg2Rad);
+        pos.y = Mathf.Sin (angleRight * Mathf.Deg2Rad);
         pos.Normalize ();
         pos *= step;
 
@@ -529,13 +529,13 @@ public class TrackSegment : MonoBehaviour {
     // Every track point except the last goes into the edges.
     for (int i=0; i<trackPoints.Count-1; i++) {
 			TrackPoint pt = trackPoints [i];
-      p.Add((Vector2)(pt.outerRail - transform.position));
-      q.Add((Vector2)(pt.innerRail - transform.position));
+      p.Add(pt.outerRail - transform.position);
+      q.Add(pt.innerRail - transform.position);
 
       if (splitWidth > 0)
       {
-        p2.Add((Vector2)(pt.outerSplit - transform.position));
-        q2.Add((Vector2)(pt.innerSplit - transform.position));
+        p2.Add(pt.outerSplit - transform.position);
+        q2.Add(pt.innerSplit - transform.position);
       }
     }
 
