@@ -140,7 +140,6 @@ public class ParticleManager
 	/// <param name="type">particle type as in CreateParticle: 1=full circle, 3=burst left/right, 4=burst x, 8=burst x8</param>
 	public void CreateFireworks( int type, Vector3 pos, int count = 64, float length = 0 )
 	{
-		FastRandom r = FastRandom.Instance;
 		for ( int i = 0; i < count; i++ )
 		{
 			// Each particle lives 2 seconds and fades from yellow to transparent.

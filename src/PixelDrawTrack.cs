@@ -273,7 +273,6 @@ public class PixelDrawTrack : MonoBehaviour
 		this.BeginAbsolute();
 		// The scale is not restored here; EndAbsolute brings back the scale saved by
 		// BeginAbsolute.
-		float saveVectorScale = this.vectorScale;
 		vectorScale = 5f;
 		this.SetCenter( points[0].point );
 		for ( int i = 0; i < nSize - 2; i++ )
@@ -504,8 +503,7 @@ public class PixelDrawTrack : MonoBehaviour
 			return;
 		}
 
-		PixelShapes.ShapeObject shapeObj = car.ShapeObject;
-		this.DrawShapeObject( car.transform.position, car.CarRotation, shapeObj );
+		this.DrawShapeObject( car.transform.position, car.CarRotation, car.ShapeObject );
 	}
 
 	Vector3 _center = new Vector3();
@@ -609,8 +607,7 @@ public class PixelDrawTrack : MonoBehaviour
 		// The angle advances once per draw, so all shapes turn together.
 		if ( obj.rotate != 0 )
 		{
-			float dt = Time.deltaTime;
-			obj.angle += obj.rotate * dt;
+			obj.angle += obj.rotate * Time.deltaTime;
 		}
 		foreach ( var shape in obj.shapes )
 		{

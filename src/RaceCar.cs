@@ -229,8 +229,7 @@ public class RaceCar : MonoBehaviour
         // The gauge reads 1.0 at a speed of 12 units, in the same scale as Speed(). Values above
         // 12 give more than 1.
         float max = (12f) * scale * speedScale;
-        float i = Mathf.Floor(this.Speed()) / max;
-        return i;
+        return Mathf.Floor(this.Speed()) / max;
     }
 
     public float Travel()
@@ -537,7 +536,6 @@ public class RaceCar : MonoBehaviour
         // The speed tier runs 0..5 across speeds 0..10, then is floored and clamped to 1..4. For
         // example, speed 6 gives 3, and any speed of 8 or more gives 4.
         this.multiplier = Mathf.Floor(Mathf.Clamp(Mathf.Lerp(0f, 5, _currentSpeed / 10), 1f, 4f));
-        bool shortcut = false;
         if (this.currentSegment > 1 && this.nextSegment == 0 && this.trackPosition.segment.segmentType != TrackSegment.TrackSegmentType.FINISH)
         {
             // Popped back shortcut
@@ -605,14 +603,12 @@ public class RaceCar : MonoBehaviour
         }
 
         // Calculate racing line vector    
-        Vector3 offsetV = pos + (this.CarVector * 1.5f);
         // The target is three track points ahead. The modulo wraps it past the last point back to
         // the start of a closed track.
         trackTarget = this.track.TrackPoints[(this.trackPosition.index + 3) % this.track.TrackPoints.Count];
 
         this.racingLine = this.trackTarget.GetNearestLine(pos + (this.CarVector * 0.05f));
 
-        float trackWidth = Vector3.Distance(this.trackTarget.innerRail, this.trackTarget.outerRail);
         Vector3 racingLinePosition = Vector3.Lerp(this.trackTarget.innerRail, this.trackTarget.outerRail, this.racingLineIndex);
         Vector3 raceLineVector = (racingLinePosition - pos);
         Vector3 raceLineOffset = raceLineVector.normalized * (_currentSpeed > 0f ? 2.5f : 1.5f);
@@ -808,9 +804,7 @@ public class RaceCar : MonoBehaviour
 
     private void _accelerate(float d, Vector2 dir, float delta)
     {
-        float rate = (_accelerationRate);
-
-        float fw = rate * delta * d;
+        float fw = _accelerationRate * delta * d;
 
         if (_inDrift)
         {
@@ -920,12 +914,6 @@ public class RaceCar : MonoBehaviour
         // of the 0.45 already applied when the shape was computed.
         Vector3 pos = transform.position + (carShapeComputed[0] * 0.45f);
 
-        Vector3 off = _carDirVector;
-        off.x *= -1;
-        off.y *= -1;
-
-        Vector3 goalPos = pos + (off * 0.15f);
-        
         Color trailColor = TextureDraw.Palette16.Instance.orange;
 
         // The first call only records the position, so a trail line always has a valid start

@@ -159,7 +159,6 @@ public class RaceUI : MonoBehaviour
 
     void UpdateStatusText(float dt)
     {
-        int i = 0;
         // These channels run 0..1, so 255 clamps to white. Only the alpha of 0 matters, which
         // fades the line to transparent.
         Color toColor = new Color(255, 255, 255, 0);

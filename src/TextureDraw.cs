@@ -455,7 +455,6 @@ public class TextureDraw {
         Vector2 p0 = new Vector2(x0,y0);
         Vector2 p1 = new Vector2(x1,y1);
         Vector2 c = new Vector2(x2,y2);
-        float d = Vector2.Distance(p0,p1);
         int segments = 12;
         Vector2 prev = Vector2.zero;
         for(int i=0;i<segments;i++) {
@@ -476,7 +475,6 @@ public class TextureDraw {
         Vector2 p1 = new Vector2(x1,y1);
         Vector2 c0 = new Vector2(x2,y2);
         Vector2 c1 = new Vector2(x3,y3);
-        float d = Vector2.Distance(p0,p1);
         int segments = 12;
         Vector2 prev = Vector2.zero;
         for(int i=0;i<segments;i++) {
@@ -858,8 +856,7 @@ public class TextureDraw {
         while(queue.Count > 0){
             Vector2 top = queue[0];
             queue.RemoveAt(0);
-            bool success = _FillPixel((int)top.x,(int)top.y,color);
-            if(success) {
+            if(_FillPixel((int)top.x,(int)top.y,color)) {
                 queue.Add(new Vector2(top.x - 1,top.y));
                 queue.Add(new Vector2(top.x + 1,top.y));
                 queue.Add(new Vector2(top.x,top.y - 1));

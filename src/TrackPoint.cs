@@ -54,7 +54,6 @@ public class TrackPoint {
     }
     public int GetNearestLine(Vector3 point)
     {
-        Vector3 ret = Vector3.zero;
         Vector3[] vs = new Vector3[3] {
            this.point,
            outerTrack,
@@ -69,7 +68,6 @@ public class TrackPoint {
             if (l < lret || lret < 0)
             {
                 lret = l;
-                ret = v;
                 ri = i;
             }
             i++;

@@ -258,8 +258,7 @@ public class TrackSegment : MonoBehaviour {
     _segmentPoints.Add(p0);
 
     // The first TrackSegment in hierarchy order is the destination, which closes the loop.
-    TrackSegment gs = track.transform.GetComponentsInChildren<TrackSegment>()[0];
-    Vector3 dest = gs.transform.position;
+    Vector3 dest = track.transform.GetComponentsInChildren<TrackSegment>()[0].transform.position;
 
     float angle = baseAngle;
 
