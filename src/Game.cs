@@ -308,7 +308,7 @@ public class Game : MonoBehaviour {
 		}
 
 		switch (i) {
-		case 0:
+		case SoundEffect.UPGRADE:
 			effect1.Play ();
 			break;
 		case 1:
@@ -317,7 +317,7 @@ public class Game : MonoBehaviour {
 		case 2:
 			effect3.Play ();
 			break;
-		case 3:
+		case SoundEffect.POSITIVE:
 			effectCoin.Play ();
 			break;
 		}

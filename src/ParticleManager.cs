@@ -124,7 +124,7 @@ public class ParticleManager
 		}
 
 		// Degrees to radians; 90 gives about 1.5708.
-		float dr = degrees * 0.017453292f;
+		float dr = degrees * Mathf.Deg2Rad;
 		Vector3 di = new Vector3( Mathf.Cos( dr ), Mathf.Sin( dr ), 0 );
 		// Speed 30..99 becomes 1.5..4.95 units per second; type 0 keeps speed 0 and stays put.
 		p.dir = di.normalized * speed * 0.05f;

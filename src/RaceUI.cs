@@ -273,8 +273,8 @@ public class RaceUI : MonoBehaviour
         // Floors the armour to whole points before scaling to the slider's 0..100 range.
         float current = Mathf.Floor(car.currentArmor()) / 100;
         // Maps SpeedIndicator onto the slider max of 200 set in Start.
-        speedSlider.value = (car.SpeedIndicator()) * 200;
-        armourSlider.value = current * 100;
+        speedSlider.value = (car.SpeedIndicator()) * speedSlider.maxValue;
+        armourSlider.value = current * armourSlider.maxValue;
         float timeInSector = Game.chaseTime;
         // Fraction of chaseTime still left before timeBehind uses it up. For example, chaseTime 10
         // and timeBehind 4 gives 0.6. It is clamped to 0..1 for the slider.

@@ -741,8 +741,8 @@ public class TextureDraw {
         int len = _points.Length;
         if(len < 3)
             return;
-        if(len > 32)
-            len = 32;
+        if(len > points.Length)
+            len = points.Length;
         int sy = -1;
         Vector3 sv = Vector3.zero; // highest point in polygon
         for(int i=0;i<len;i++) {
