@@ -72,7 +72,7 @@ public class Game : MonoBehaviour {
 	SectorStats currentSectorStats;
 
 	float gameTime = 0;
-	float currentArmor = 0;
+	float lastArmor = 0;
 
 	// Enter a new sector, decides when you exit the other one.
 	void EnterSector (float time) {
@@ -158,11 +158,11 @@ public class Game : MonoBehaviour {
 		}
 
 		// update an existing stat with metrics.
-		if (car.currentArmor () < currentArmor) {
+		if (car.currentArmor () < lastArmor) {
 			// We took some damage.
-			this.currentSectorStats.damage += currentArmor - car.currentArmor();
+			this.currentSectorStats.damage += lastArmor - car.currentArmor();
 		}
-		this.currentArmor = car.currentArmor();
+		this.lastArmor = car.currentArmor();
 		currentSectorStats.endTime = gameTime;
 		currentSectorStats.endDistance = car.Travel ();
 

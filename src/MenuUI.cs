@@ -24,7 +24,7 @@ public class MenuUI : MonoBehaviour
 
 	private GameObject titleText;
 	private GameObject highButton;
-	private bool showHigScore;
+	private bool showHighScore;
 
 	// Use this for initialization
 	void Start()
@@ -70,7 +70,7 @@ public class MenuUI : MonoBehaviour
 
 		// The score text shows only when a score exists and the player toggled it on; it then
 		// takes the title's place.
-		if ( ( this.high > 0 ) && this.showHigScore )
+		if ( ( this.high > 0 ) && this.showHighScore )
 		{
 			this.seedText.text = "Best Score:\n" + high + "\n" + info;
 			this.titleText.SetActive( false );
@@ -126,7 +126,7 @@ public class MenuUI : MonoBehaviour
 
 	public void ShowHigh()
 	{
-		this.showHigScore = !this.showHigScore;
+		this.showHighScore = !this.showHighScore;
 		UpdateText();
 	}
 

@@ -264,13 +264,13 @@ public class RaceCar : MonoBehaviour
     /// </summary>
     static Vector3 CapAngleForward(Vector3 f, Vector3 r, Vector3 l)
     {
-        float disR = Vector3.Distance(r, l);
-        float disF = Vector3.Distance(r, f);
-        float disL = Vector3.Distance(l, f);
+        float disRL = Vector3.Distance(r, l);
+        float disRF = Vector3.Distance(r, f);
+        float disLF = Vector3.Distance(l, f);
 
-        if (disR < disF || disR < disL)
+        if (disRL < disRF || disRL < disLF)
         {
-            if (disF < disL)
+            if (disRF < disLF)
             {
                 return r;
             }
@@ -742,10 +742,10 @@ public class RaceCar : MonoBehaviour
                 sensitivity *= -1;
             }
 
-            Vector2 newsens = new Vector2(v2.x + sensitivity.x, v2.y + sensitivity.y);
-            newsens *= 1f / (1f + handling);
+            Vector2 newVelocity = new Vector2(v2.x + sensitivity.x, v2.y + sensitivity.y);
+            newVelocity *= 1f / (1f + handling);
 
-            rigidBody.velocity = newsens;
+            rigidBody.velocity = newVelocity;
         }
 
         // Breaking
@@ -818,19 +818,19 @@ public class RaceCar : MonoBehaviour
     {
         Vector2 vec2 = new Vector2(rigidBody.velocity.x, rigidBody.velocity.y);
 
-        float max = _currentSpeed;
+        float newSpeed = _currentSpeed;
 
-        max -= _brakeForce * delta;
+        newSpeed -= _brakeForce * delta;
 
         // When braking reaches zero the car flips between forward and reverse instead of stopping.
         // The same brake input then drives it the other way.
-        if (max <= 0f)
+        if (newSpeed <= 0f)
         {
             _inReverse = !_inReverse;
             return;
         }
 
-        vec2 = vec2.normalized * max;
+        vec2 = vec2.normalized * newSpeed;
 
         rigidBody.velocity = vec2;
     }

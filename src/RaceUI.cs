@@ -275,11 +275,11 @@ public class RaceUI : MonoBehaviour
         // Maps SpeedIndicator onto the slider max of 200 set in Start.
         speedSlider.value = (car.SpeedIndicator()) * speedSlider.maxValue;
         armourSlider.value = current * armourSlider.maxValue;
-        float timeInSector = Game.chaseTime;
+        float chaseTime = Game.chaseTime;
         // Fraction of chaseTime still left before timeBehind uses it up. For example, chaseTime 10
         // and timeBehind 4 gives 0.6. It is clamped to 0..1 for the slider.
-        float leadTime = (timeInSector - car.timeBehind)/timeInSector;
-        timeSlider.value = Mathf.Clamp(leadTime, 0, 1);
+        float chaseLeft = (chaseTime - car.timeBehind)/chaseTime;
+        timeSlider.value = Mathf.Clamp(chaseLeft, 0, 1);
 
         // Runs once, on the first step with no armour, because afterwards the buttons are already
         // active. The button label depends on whether a rewarded ad is ready.
