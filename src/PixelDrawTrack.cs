@@ -139,12 +139,12 @@ public class PixelDrawTrack : MonoBehaviour
 		}
 
 		// Per-car gray only applies when the screen itself is not grayscaled, as on the menu.
-		bool grayScaled = this.pd.grayscaled == false;
-		bool gscaled = this.pd.grayscaled;
-		bool tinted = this.pd.tinted;
+		bool grayPerCar = this.pd.grayscaled == false;
+		bool screenGrayscaled = this.pd.grayscaled;
+		bool screenTinted = this.pd.tinted;
 		foreach ( var car in raceCars )
 		{
-			if ( grayScaled )
+			if ( grayPerCar )
 			{
 				// Cars that are not followed and sit on inactive segments are drawn gray.
 				this.pd.grayscaled = ( !car.cameraFollow && !car.trackPosition.segment.active );
@@ -159,7 +159,7 @@ public class PixelDrawTrack : MonoBehaviour
 
 		foreach ( var car in raceCars )
 		{
-			if ( grayScaled )
+			if ( grayPerCar )
 			{
 				this.pd.grayscaled = ( !car.cameraFollow && !car.trackPosition.segment.active );
 				this.pd.tinted = this.pd.grayscaled;
@@ -195,8 +195,8 @@ public class PixelDrawTrack : MonoBehaviour
 		}
 
 		// Restores the screen-wide flags changed per car.
-		this.pd.grayscaled = gscaled;
-		this.pd.tinted = tinted;
+		this.pd.grayscaled = screenGrayscaled;
+		this.pd.tinted = screenTinted;
 		pd.End();
 
 		if ( lowFPSTime > 0 )
@@ -268,7 +268,7 @@ public class PixelDrawTrack : MonoBehaviour
 	{
 		List<TrackPoint> points = track.TrackPoints;
 		int nSize = points.Count;
-		bool right = false;
+		bool started = false;
 		int cnt = MINI_MAP_COUNT;
 		this.BeginAbsolute();
 		// The scale is not restored here; EndAbsolute brings back the scale saved by
@@ -282,8 +282,8 @@ public class PixelDrawTrack : MonoBehaviour
 			TrackPoint t1 = points[p1];
 			TrackPoint t2 = points[p2];
 			// Drawing starts at the from point, and the first line is yellow.
-			if ( t1 == from ) { right = true; }
-			if ( !right ) continue;
+			if ( t1 == from ) { started = true; }
+			if ( !started ) continue;
 			Color clr = Palette16.Instance.darkBlue;
 			if ( cnt == MINI_MAP_COUNT ) clr = Palette16.Instance.yellow;
 			DrawLine( t1.point, t2.point, clr );
@@ -506,23 +506,23 @@ public class PixelDrawTrack : MonoBehaviour
 		this.DrawShapeObject( car.transform.position, car.CarRotation, car.ShapeObject );
 	}
 
-	Vector3 _center = new Vector3();
-	float _scale = 0;
+	Vector3 _savedOffset = new Vector3();
+	float _savedScale = 0;
 
 	/// <summary>
 	/// Switches to pixel coordinates; must pair with EndAbsolute, and calls cannot nest.
 	/// </summary>
 	public void BeginAbsolute()
 	{
-		this._center = this.vectorOffset;
-		this._scale = this.vectorScale;
+		this._savedOffset = this.vectorOffset;
+		this._savedScale = this.vectorScale;
 		vectorOffset = Vector3.zero;
 		vectorScale = 1;
 	}
 	public void EndAbsolute()
 	{
-		this.vectorOffset = this._center;
-		this.vectorScale = this._scale;
+		this.vectorOffset = this._savedOffset;
+		this.vectorScale = this._savedScale;
 	}
 
 	public float baseVectorScale = 35;

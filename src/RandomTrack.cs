@@ -9,7 +9,7 @@ public class RandomTrack : MonoBehaviour {
 	Track track;
 	RaceCar[] cars;
 	FastRandom _random;
-	FastRandom _random2;
+	FastRandom _decorationRandom;
 
 
 	/// <summary>
@@ -42,20 +42,20 @@ public class RandomTrack : MonoBehaviour {
 	List<TrackFeature>loops = new List<TrackFeature>();
 	List<TrackFeature>angles = new List<TrackFeature>();
 	void LoadTrackFeature(string path) {
-		TrackFeature track = new TrackFeature ();
-		features.Add (track);
-		track.segments = this.track.LoadSegments (path);
+		TrackFeature feature = new TrackFeature ();
+		features.Add (feature);
+		feature.segments = this.track.LoadSegments (path);
 		if (path.Contains ("chicane")) {
-			chicanes.Add (track);
+			chicanes.Add (feature);
 		}
 		if (path.Contains ("hairpin")) {
-			hairpins.Add (track);
+			hairpins.Add (feature);
 		}
 		if (path.Contains ("loop")) {
-			loops.Add (track);
+			loops.Add (feature);
 		}
 		if (path.Contains ("angle")) {
-			angles.Add (track);
+			angles.Add (feature);
 		}
 	}
 	/// <summary>
@@ -130,7 +130,7 @@ public class RandomTrack : MonoBehaviour {
 		this._random = new FastRandom(this.track.randomSeed);
 		// Decorations use a separate generator with no seed, so their draws never shift the seeded
 		// track layout sequence.
-		this._random2 = new FastRandom();
+		this._decorationRandom = new FastRandom();
 		this.cars = GetComponentsInChildren<RaceCar>();
 	}
 	
@@ -372,13 +372,13 @@ public class RandomTrack : MonoBehaviour {
             TrackObject to = null;
             if (objs.Length < n)
             {
-                if ((this._random2.Next() % 100) < 5 && segment.splitWidth == 0f)
+                if ((this._decorationRandom.Next() % 100) < 5 && segment.splitWidth == 0f)
                 { 
                     to = segment.AddTrackObject(p);
                     if (to != null)
                     {
                         to.type = "track_arrow";
-                        int rn = this._random2.Next() % 100;
+                        int rn = this._decorationRandom.Next() % 100;
                         int chance = 15;
                         // The speed pad chance grows with sector: 15, 20 after sector 3, 30 after
                         // 7, and 45 after 10.
@@ -398,19 +398,19 @@ public class RandomTrack : MonoBehaviour {
                         {
                             to.type = "speed_pad";
                         }
-                        else if (this._random2.Next() % 10 == 0)
+                        else if (this._decorationRandom.Next() % 10 == 0)
                         {
                             to.type = "item_pickup";
-                            to.item = this._random2.Next() % 4;
+                            to.item = this._decorationRandom.Next() % 4;
                         }
                     }
                 }
                 else
-                if ((this._random2.Next() % 100) < 4)
+                if ((this._decorationRandom.Next() % 100) < 4)
                 {
 						to = segment.AddTrackObject (p);
 						if (to) {
-								switch (this._random2.Next() % 3) {
+								switch (this._decorationRandom.Next() % 3) {
 				               case 0:
 					                    // Moves the pickup 80% of the way toward the chosen edge.
 					                    to.transform.position += (p.innerTrack - to.transform.position) * (0.7f+0.1f);

@@ -117,7 +117,7 @@ public class Track : MonoBehaviour {
 	/// </summary>
 	void ComputeTrackPoints() {
 					
-		Vector3 firstPoint = Vector3.zero;
+		Vector3 prevPoint = Vector3.zero;
 		trackPoints.Clear();
 		hasEnd = false;
 
@@ -141,7 +141,7 @@ public class Track : MonoBehaviour {
 			foreach (Vector3 p in segment.segmentPoints) {
 				// Skips a point equal to the previous one, so a segment's start that repeats the
 				// last segment's end is not duplicated.
-				if (p == firstPoint) continue;
+				if (p == prevPoint) continue;
 				if (trackPoints.Count == 0) {
 					firstPos = p;
 				} else if (firstPos == p) {
@@ -153,7 +153,7 @@ public class Track : MonoBehaviour {
 				np.point = p;
 				trackPoints.Add(np);
 				segment.trackPoints.Add(np);
-				firstPoint = p;
+				prevPoint = p;
 				if (segment.segmentType == TrackSegment.TrackSegmentType.FINISH) {
 					hasEnd = true;
 				}
@@ -252,13 +252,13 @@ public class Track : MonoBehaviour {
 		TrackSegment prevSegment = null;
 
 		// Segments before the START segment begin at angle 0.
-		float startAngle = 0;
+		float baseAngle = 0;
 
 		segments = gameObject.GetComponentsInChildren<TrackSegment>();
 		foreach (TrackSegment segment in segments) {
 
 			if (segment.segmentType == TrackSegment.TrackSegmentType.START) {
-				startAngle = this.startAngle;
+				baseAngle = this.startAngle;
 				start  = segment;
 			}
 
@@ -278,12 +278,12 @@ public class Track : MonoBehaviour {
 			if (segment.startAngle != 0) {
 				segment.baseAngle = segment.startAngle;
 			} else {
-				segment.baseAngle = startAngle;
+				segment.baseAngle = baseAngle;
 			}
 
 			segment.Recompute();
 
-			startAngle = segment.endAngle;
+			baseAngle = segment.endAngle;
 
 		}
 	

@@ -28,13 +28,13 @@ public class TrackPoint {
            outerTrack,
            innerTrack
         };
-        float lret = -1f;
+        float nearestDistance = -1f;
         foreach (Vector3 v in vs)
         {
-            float l = Vector3.Distance(v, point);
-            if (l < lret || lret < 0)
+            float distance = Vector3.Distance(v, point);
+            if (distance < nearestDistance || nearestDistance < 0)
             {
-                lret = l;
+                nearestDistance = distance;
                 ret = v;
             }
         }
@@ -59,21 +59,21 @@ public class TrackPoint {
            outerTrack,
            innerTrack
         };
-        float lret = -1f;
+        float nearestDistance = -1f;
         int i = 0;
-        int ri = 0;
+        int nearestIndex = 0;
         foreach (Vector3 v in vs)
         {
-            float l = Vector3.Distance(v, point);
-            if (l < lret || lret < 0)
+            float distance = Vector3.Distance(v, point);
+            if (distance < nearestDistance || nearestDistance < 0)
             {
-                lret = l;
-                ri = i;
+                nearestDistance = distance;
+                nearestIndex = i;
             }
             i++;
         }
         // Gives the result in the same numbering as GetRacingLinePoint, not the array's own order.
         int[] order = new int[] { 1, 0, 2 };
-        return order[ri];
+        return order[nearestIndex];
     }
 }

@@ -117,10 +117,10 @@ public class TrackSegment : MonoBehaviour {
 
     GameObject obj = new GameObject("trackObject");
     obj.transform.SetParent(gameObject.transform);
-    TrackObject track = obj.AddComponent<TrackObject>();
-    track.transform.position = position;
-    track.segment = this;
-    return track;
+    TrackObject trackObject = obj.AddComponent<TrackObject>();
+    trackObject.transform.position = position;
+    trackObject.segment = this;
+    return trackObject;
   }
 
   public TrackObject AddTrackObject(TrackPoint tp)
@@ -275,7 +275,7 @@ public class TrackSegment : MonoBehaviour {
     // pixels per arc iteration
     float step = trackPrecision * TrackSegment.precision;
 
-    float bodge = 0;
+    float distToTarget = 0;
 
     const float e = 0.5f;
  
@@ -305,23 +305,23 @@ public class TrackSegment : MonoBehaviour {
         Vector3 nextR = p1 + pos;
 
         // prefer closer angle to orig dest
-        float camDistL = Vector3.Distance (target, nextL); 
-        float camDistR = Vector3.Distance (target, nextR);
+        float distL = Vector3.Distance (target, nextL); 
+        float distR = Vector3.Distance (target, nextR);
 
         // On a tie, the right turn wins.
-        if (camDistL < camDistR) {
+        if (distL < distR) {
         p1 = nextL;
         angle = angleLeft;
-        bodge = camDistL;
+        distToTarget = distL;
         }
         else {
         p1 = nextR;
         angle = angleRight;
-        bodge = camDistR;
+        distToTarget = distR;
         }
         _segmentPoints.Add(p1);
 
-        if (bodge < e) { // close enough
+        if (distToTarget < e) { // close enough
           break;
         }
     }
@@ -509,16 +509,16 @@ public class TrackSegment : MonoBehaviour {
 
     // ensure 2d collider doesn't break at segment join
     if(prevSegment != null) {
-      EdgeCollider2D[] edges2 = prevSegment.gameObject.GetComponents<EdgeCollider2D>();
-      if (edges2.Length > 0)
+      EdgeCollider2D[] prevEdges = prevSegment.gameObject.GetComponents<EdgeCollider2D>();
+      if (prevEdges.Length > 0)
       {
         // Edge points are relative to their own transform, so this offset moves the previous
         // segment's points into this one's space.
         Vector2 offset = prevSegment.transform.position - transform.position;
         for (int j = 0; j < 2; j++)
         {
-          Vector2 p0 = edges2[0].points[edges2[0].points.Length - 2 + j] + offset;
-          Vector2 q0 = edges2[1].points[edges2[1].points.Length - 2 + j] + offset;
+          Vector2 p0 = prevEdges[0].points[prevEdges[0].points.Length - 2 + j] + offset;
+          Vector2 q0 = prevEdges[1].points[prevEdges[1].points.Length - 2 + j] + offset;
           p.Add(p0);
           q.Add(q0);
         }

@@ -95,8 +95,8 @@ public class TrackTemplate : MonoBehaviour {
 
         for (int i = 0; i < list.Length; ++i) {
 
-            string ss = list[i].Trim();
-            if (ss == string.Empty) {
+            string line = list[i].Trim();
+            if (line == string.Empty) {
                 continue;
             }
 
@@ -107,8 +107,8 @@ public class TrackTemplate : MonoBehaviour {
 
             // The command letter sits on its own line, so ++i moves to its first number. Later
             // number-only lines repeat lastCmd.
-            if (Array.IndexOf(commands, ss[0] ) != -1) {
-                cmd = ss[0];
+            if (Array.IndexOf(commands, line[0] ) != -1) {
+                cmd = line[0];
                 // A close-path command has no numbers, so the next line is a command again.
                 if (char.ToLower(cmd) != 'z') {
                     ++i;
@@ -118,8 +118,8 @@ public class TrackTemplate : MonoBehaviour {
                 // is a number?
                 char[] nums = new char[] { '-', '1', '2', '3', '4', '5', '6', '7', '8', '9', '0' };
                 // Such lines are only logged and are still parsed as numbers under lastCmd.
-                if (Array.IndexOf(nums, ss[0]) == -1) {
-                    Debug.Log("??" + ss[0]);
+                if (Array.IndexOf(nums, line[0]) == -1) {
+                    Debug.Log("??" + line[0]);
                 }
                 cmd = lastCmd;
             }
