@@ -11,7 +11,7 @@ public class Markov {
 	};
 
 
-	List<string> _samples = new List<string> ();
+	List<string> sampleWords = new List<string> ();
 	List<string> used = new List<string>();
 	Dictionary<string, List<string>> chains = new Dictionary<string, List<string>>();
 
@@ -21,11 +21,11 @@ public class Markov {
 	FastRandom _random = new FastRandom ();
 
 	/// <summary>
-	/// o is the n-gram length; l is stored and not read in this class.
+	/// order is the n-gram length; minLength is stored and not read in this class.
 	/// </summary>
-	public Markov (int o, int l) {
-		this.order = o;
-		this.minLength = l;
+	public Markov (int order, int minLength) {
+		this.order = order;
+		this.minLength = minLength;
 
 		// Build model
 		foreach (string constellation in samples) {
@@ -38,7 +38,7 @@ public class Markov {
 					continue;
 				}
 				string thisName = name.ToLower ();
-				_samples.Add (thisName);
+				sampleWords.Add (thisName);
 
 				// Build dictionary ngram[order] == [n]
 				for (var i = 0; i < thisName.Length - order; i++) {
@@ -46,11 +46,11 @@ public class Markov {
 					if (!chains.ContainsKey ((s))) {
 						chains.Add (s, new List<string> ());
 					}
-					List<string> ngrams;
-					if (chains.TryGetValue (s, out ngrams)) {
+					List<string> suffixes;
+					if (chains.TryGetValue (s, out suffixes)) {
 						// Duplicate samples add duplicate suffixes, which makes them more likely
 						// to be chosen.
-						ngrams.Add (thisName.Substring (i + order));
+						suffixes.Add (thisName.Substring (i + order));
 					}
 				}	
 			}
@@ -68,10 +68,10 @@ public class Markov {
 	public string Next () {
 		string word = string.Empty;
 
-		int maxTries = 0;
-		while (maxTries++ < 100) {
-			var _rndName = _random.Next () % _samples.Count;
-			string _current = _samples [_rndName];
+		int tries = 0;
+		while (tries++ < 100) {
+			var sampleIndex = _random.Next () % sampleWords.Count;
+			string _current = sampleWords [sampleIndex];
 			// This is (random % length) - order, clamped to 0, so the start lands at a random
 			// index no greater than length minus order.
 			var beg = _random.Next () % _current.Length - order;

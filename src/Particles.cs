@@ -11,21 +11,21 @@ public class Particles : MonoBehaviour
 		get { return instance; }
 	}
 
-	ParticleManager p = new ParticleManager();
+	ParticleManager particleManager = new ParticleManager();
 	public ParticleManager ParticleManager
 	{
-		get { return p; }
+		get { return particleManager; }
 	}
 
 	// Use this for initialization
 	void Start()
 	{
 		instance = this;
-		this.p.Init();
+		this.particleManager.Init();
 	}
 
 	void FixedUpdate()
 	{
-		this.p.UpdateParticles( Time.deltaTime );
+		this.particleManager.UpdateParticles( Time.deltaTime );
 	}
 }

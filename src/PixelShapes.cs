@@ -46,15 +46,15 @@ public class PixelShapes
 			this.shapes.Clear();
 			foreach ( Shape s in template.shapes )
 			{
-				Shape n = new Shape();
-				n.points = (Vector3[])s.points.Clone();
-				n.pointsComputed = new Vector3[s.points.Length];
-				n.offset = s.offset;
-				n.scale = s.scale;
-				n.angle = s.angle;
-				n.color = s.color;
-				n.circle = s.circle;
-				this.shapes.Add( n );
+				Shape copy = new Shape();
+				copy.points = (Vector3[])s.points.Clone();
+				copy.pointsComputed = new Vector3[s.points.Length];
+				copy.offset = s.offset;
+				copy.scale = s.scale;
+				copy.angle = s.angle;
+				copy.color = s.color;
+				copy.circle = s.circle;
+				this.shapes.Add( copy );
 			}
 		}
 	}

@@ -743,36 +743,36 @@ public class TextureDraw {
             return;
         if(len > points.Length)
             len = points.Length;
-        int sy = -1;
-        Vector3 sv = Vector3.zero; // highest point in polygon
+        int topIndex = -1;
+        Vector3 top = Vector3.zero; // highest point in polygon
         for(int i=0;i<len;i++) {
             points[i] = _points[i];
             workVector.x = points[i].x;
             workVector.y = points[i].y;
             Vector2 v = context.matrix.MultiplyPoint(workVector);          
             points[i] = v;
-            // sy == -1 makes the first point the initial top. Later points must have a strictly
-            // greater y, so on a tie the earliest index wins.
-            if(sy == -1 || v.y > sv.y) {
-                sv = v;
-                sy = i;
+            // topIndex == -1 makes the first point the initial top. Later points must have a
+            // strictly greater y, so on a tie the earliest index wins.
+            if(topIndex == -1 || v.y > top.y) {
+                top = v;
+                topIndex = i;
             }
         }
         bool findLeft = true;
         bool findRight = true;
-        int idxl = sy;
-        int idxr = sy;
+        int idxl = topIndex;
+        int idxr = topIndex;
         // Guard on the iteration count, so degenerate or self-crossing input cannot loop forever.
         int limit = width + height;
         for(;;) {
             if(findLeft) {
-                int c = (idxl - 1 + len) % len;
-                _itrLeft.init(points[idxl].x,points[idxl].y,points[c].x,points[c].y);
+                int next = (idxl - 1 + len) % len;
+                _itrLeft.init(points[idxl].x,points[idxl].y,points[next].x,points[next].y);
                 findLeft = false;
             }
             if(findRight) {
-                int c = (idxr + 1) % len;
-                _itrRight.init(points[idxr].x,points[idxr].y,points[c].x,points[c].y);
+                int next = (idxr + 1) % len;
+                _itrRight.init(points[idxr].x,points[idxr].y,points[next].x,points[next].y);
                 findRight = false;
             }
             // The walkers move toward smaller y. The one that is higher steps alone until both
